@@ -1,0 +1,30 @@
+namespace kid {
+    /// <summary>
+    /// MessageControllerのenum。
+    /// </summary>
+    internal enum MessageId
+    {
+        Exit,
+        Exit2,
+        SwitchCulture,
+        Information,
+        Settings,
+        Help,
+    }
+}
+namespace kid.wpf {
+    /// <summary>
+    /// ダイアログ表示時のパラメータ
+    /// </summary>
+    public struct DialogosParam {
+        public string C4Name;
+        public string Message;
+        public System.Windows.MessageBoxButton Button;
+        public System.Windows.MessageBoxImage Image;
+        public System.Windows.MessageBoxResult Result;
+        /// <summary>
+        /// Completed with the chosen button so that callers can await the dialog.
+        /// </summary>
+        public System.Threading.Tasks.TaskCompletionSource<System.Windows.MessageBoxResult> TCS;
+    }
+}
