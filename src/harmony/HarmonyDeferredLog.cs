@@ -9,8 +9,6 @@ using GalaSoft.MvvmLight.Messaging;
 
 using kid;
 using kid.text;
-using kid.ui;
-using kid.ctrl;
 
 namespace harmony
 {

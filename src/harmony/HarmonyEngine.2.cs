@@ -60,10 +60,17 @@ namespace harmony
 
 		public HarmonyLicense()
 		{
+			// A test blob that does not import leaves dsa_test unset, as SetHarmonyKey keeps its key
+			// on a bad blob; TestFlag then finds no test key and every code fails.
+			try
 			{
 				string	blob = "<TEST_PRIVATE_KEY_BLOB>";
 				dsa_test = new ECDsaCng(CngKey.Import(Trans64.StringToByte(blob), CngKeyBlobFormat.EccPrivateBlob));
 				dsa_test.HashAlgorithm = CngAlgorithm.Sha256;
+			}
+			catch
+			{
+				dsa_test = null;
 			}
 
 			{

@@ -13,6 +13,7 @@ using System.Globalization;
 using System.Diagnostics;
 using kid;
 using kid.crypto;
+using kid.text;
 using kid.wpf;
 using ProtoBuf;
 using GalaSoft.MvvmLight;

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
 using kid;
-using kid.ctrl;
 using kid.text;
 using System;
 using System.Collections.Generic;

@@ -322,8 +322,10 @@ namespace harmony
                         }
                         break;
                     case HarmonyEngineId.ClearLog:
+                        lock (gl.he.harmonyLogCS) gl.he.harmonyLog.Clear();
                         break;
                     case HarmonyEngineId.ClearTaskLog:
+                        vm.selectedHarmonyItem?.taskLog.Clear();
                         break;
                     case HarmonyEngineId.InformHarmonySelected:
                         break;

@@ -254,7 +254,7 @@ namespace harmony
 		}
 		/// <summary>
 		/// Returns one answered item per call in reply order, removing it; Requesting means
-		/// questions are still open, None means nothing is pending. key and reply are reset first
+		/// questions are still open, Complete means nothing is pending. key and reply are reset first
 		/// so callers see empty values on every result but Replyed.
 		/// </summary>
 		public ConfirmationListState GetReply( out FileListKey key, out ConfirmationListReply reply )
@@ -281,7 +281,7 @@ namespace harmony
 
 			} // lock
 
-			return ConfirmationListState.None;
+			return ConfirmationListState.Complete;
 		}
 
 		/// <summary>

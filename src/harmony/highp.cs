@@ -152,6 +152,10 @@ namespace harmony {
         /// ファイルのコピー
         /// </summary>
         copy,
+        /// <summary>
+        /// 実行報告（結果をすぐに報告する）
+        /// </summary>
+        tree,
     }
 
     /// <summary>
@@ -205,7 +209,7 @@ namespace harmony {
     /// ファイル・リクエストの処理状態
     /// </summary>
     public enum ConfirmationListState {
-        None,
+        Complete,
         Requesting,
         Replyed,
         Abort,

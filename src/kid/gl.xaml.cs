@@ -17,7 +17,6 @@ using kid.serial;
 using harmony;
 
 namespace kid {
-    using text = kid.text;
 
     /// <summary>
     /// Global

@@ -7,11 +7,11 @@ using System.Windows.Media;
 
 using harmony;
 
-namespace kid {
+namespace kid.text {
     /// <summary>
     /// tool
     /// </summary>
-    public static class tool {
+    public static partial class tool {
         /// <summary>
         /// 親要素を辿って，指定した型の最初の要素を返す
         /// </summary>
