@@ -151,8 +151,11 @@ namespace harmony
 
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
-            // Any key press closes the window without saving.
-            Close();
+            // Escape closes the window without saving, as in the main window.
+            if (e.Key == Key.Escape)
+            {
+                Close();
+            }
         }
 
         private void buttonLic_Click(object sender, RoutedEventArgs e)

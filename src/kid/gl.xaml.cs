@@ -136,8 +136,8 @@ namespace kid {
 
         /// <summary>
         /// True when either folder equals or contains the other, ignoring case and one trailing
-        /// backslash. The test is a plain string prefix, so "c:\data" and "c:\data2" also give
-        /// true. Both null checks come before any string work.
+        /// backslash. Whole path segments are compared, so "c:\data" and "c:\data2" give false.
+        /// Both null checks come before any string work.
         /// </summary>
         public static bool CheckFolderDependency(string folder, string folder2) {
             // 包含関係があるか否かを調べる
@@ -172,12 +172,13 @@ namespace kid {
         }
 
         /// <summary>
-        /// True when target is a prefix of target2. It expects lower-case input with no trailing
-        /// backslash, as prepared by CheckFolderDependency.
+        /// True when target2 is target or a folder under it. It expects lower-case input with no
+        /// trailing backslash, as prepared by CheckFolderDependency.
         /// </summary>
         public static bool checkFolderDependency(string target, string target2) {
             if (target.Length > target2.Length) return false;
-            if (target2.StartsWith(target)) return true;
+            if (target2 == target) return true;
+            if (target2.StartsWith(target + "\\")) return true;
             return false;
         }
 
