@@ -167,6 +167,9 @@ namespace harmony
                 gl.stream.Set("settings", ms);
             }
             gl.he.Save();
+            // The saver writes the files and the items' data on a worker task; it must finish
+            // before harmony.data is written and the process ends.
+            gl.he.Wait();
             try
             {
                 gl.stream.SaveCompression(null);

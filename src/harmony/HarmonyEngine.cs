@@ -626,7 +626,7 @@ public class HarmonyEngine
 	{
 		// passcode
 		try {
-			RegistryKey		rk = Registry.CurrentUser.OpenSubKey("Software\\oblera\\harmony", true);
+			RegistryKey		rk = Registry.CurrentUser.CreateSubKey("Software\\oblera\\harmony");
 			object			pc = rk.GetValue("PassCode");
 			if (pc==null) {
 				var rv = new byte[4];
