@@ -63,7 +63,7 @@ namespace kid {
                 return;
             }
             AdornerLayer layer = AdornerLayer.GetAdornerLayer(this);
-            adorner = new DragAdorner(this, dragItem, 0.6, grabPos);
+            adorner = new DragAdorner(this, dragItem, 0.6, grabPos) { IsHitTestVisible = false };
             layer?.Add(adorner);
             try {
                 DragDrop.DoDragDrop(dragItem, dragItem, DragDropEffects.Move);
@@ -76,7 +76,7 @@ namespace kid {
 
         protected override void OnDragOver(DragEventArgs e) {
             base.OnDragOver(e);
-            if (dragItem == null) {
+            if (dragItem == null || adorner == null) {
                 e.Effects = DragDropEffects.None;
             } else {
                 e.Effects = DragDropEffects.Move;
@@ -92,7 +92,7 @@ namespace kid {
         /// </summary>
         protected override void OnDrop(DragEventArgs e) {
             base.OnDrop(e);
-            if (dragItem == null) { return; }
+            if (dragItem == null || adorner == null) { return; }
             int oldIndex = ItemContainerGenerator.IndexFromContainer(dragItem);
             ListViewItemDD target = ItemFrom(e.OriginalSource);
             int newIndex = (target == null) ? Items.Count - 1 : ItemContainerGenerator.IndexFromContainer(target);
