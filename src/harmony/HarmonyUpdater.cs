@@ -44,11 +44,11 @@ namespace harmony
 
         private void process()
         {
-            string c4name = null;
             DateTime oldupdatetime = new DateTime();
 
             while (true)
             {
+                string c4name = null;
                 // Wakes every five minutes (300000 ms), or sooner when Stop or ManualUpdate sets
                 // the event.
                 _event.WaitOne(300000);
@@ -57,10 +57,10 @@ namespace harmony
                 }
                 DateTime curnow = DateTime.UtcNow;
                 if (_manualUpdate == false) {
-                    // Skips an automatic check only while now lies inside the window from the last
-                    // check time to that time plus updateinterval days; a last check time in the
-                    // future also lets a check through.
-                    if (gl.settings.updatetime < curnow && curnow < gl.settings.updatetime.AddDays(gl.settings.updateinterval))
+                    // Skips an automatic check while automatic checks are off, or while now lies
+                    // inside the window from the last check time to that time plus updateinterval
+                    // days; a last check time in the future also lets a check through.
+                    if (gl.settings.updateauto == false || (gl.settings.updatetime < curnow && curnow < gl.settings.updatetime.AddDays(gl.settings.updateinterval)))
                     {
                         continue;
                     }

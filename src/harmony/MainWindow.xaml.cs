@@ -233,6 +233,9 @@ namespace harmony
                         // Example: file version 2.1 gives the app name, " 2.1 ", then the run mode
                         // text.
                         this.Title = gl.c4["app.name"] + " " + gl.version.FileMajorPart + "." + gl.version.FileMinorPart + " " + gl.he.RunModeText;
+                        // Converts the Status columns again, in the language now set.
+                        listView.Items.Refresh();
+                        listView_task.Items.Refresh();
                         break;
                     case HarmonyEngineId.TransitTab:
                         // Stores the state of whichever tab is being left; other tabs need

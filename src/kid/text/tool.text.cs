@@ -65,8 +65,8 @@ namespace kid.text {
         }
 
         /// <summary>
-        /// Call after C4.SetCulture: the views that set c4 text themselves (the window titles and
-        /// the licence texts) redo it on LicenseUpdated.
+        /// Call after C4.SetCulture: the views that set c4 text themselves (the window titles, the
+        /// licence texts and the Status columns of both lists) redo it on LicenseUpdated.
         /// </summary>
         public static void C4Update() {
             Messenger.Default.Send<HarmonyEngineId>(HarmonyEngineId.LicenseUpdated);
