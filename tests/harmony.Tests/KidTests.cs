@@ -214,6 +214,29 @@ namespace harmony.Tests
         }
     }
 
+    public class SmallDataTests
+    {
+        [Fact]
+        public void AnEmptyListSavesAndLoadsWithoutLosingLaterEntries()
+        {
+            // As the engine stores them after a run with no destination: an empty folder list,
+            // then the harmony's place in the list.
+            var small = new SmallData(256);
+            small.Set(3302581699u, new System.Collections.Generic.List<string>());
+            small.Set("h1", 2);
+            var back = new SmallData(256);
+            using (var ms = new MemoryStream())
+            {
+                small.Save(ms);
+                back.Load(ms);
+            }
+            System.Collections.Generic.List<string> folders;
+            int index;
+            Assert.False(back.Get(3302581699u, out folders) && folders.Count != 0);
+            Assert.True(back.Get("h1", out index) && index == 2);
+        }
+    }
+
     public class TaskCoreTests
     {
         [Fact]

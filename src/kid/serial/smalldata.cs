@@ -412,7 +412,8 @@ public class SmallData {
 					}
 					w.Write(item.priority);
 					w.Write(item.longData);
-					if (item.stringList!=null) {
+					// An empty list is written as no data (0), since a count of 1 marks a plain string.
+					if (item.stringList!=null && item.stringList.Count!=0) {
 						w.Write((Int32)(item.stringList.Count+1));
 						foreach (var s in item.stringList) {
 							w.Write(s);
