@@ -76,7 +76,7 @@ namespace kid {
 
         protected override void OnDragOver(DragEventArgs e) {
             base.OnDragOver(e);
-            if (dragItem == null || adorner == null) {
+            if (adorner == null) {
                 e.Effects = DragDropEffects.None;
             } else {
                 e.Effects = DragDropEffects.Move;
@@ -92,7 +92,7 @@ namespace kid {
         /// </summary>
         protected override void OnDrop(DragEventArgs e) {
             base.OnDrop(e);
-            if (dragItem == null || adorner == null) { return; }
+            if (adorner == null) { return; }
             int oldIndex = ItemContainerGenerator.IndexFromContainer(dragItem);
             ListViewItemDD target = ItemFrom(e.OriginalSource);
             int newIndex = (target == null) ? Items.Count - 1 : ItemContainerGenerator.IndexFromContainer(target);
