@@ -174,8 +174,10 @@ namespace harmony
             {
                 gl.stream.SaveCompression(null);
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                gl.Error("harmony.data save error: " + ex.Message);
+            }
         }
 
         private void Application_SessionEnding(object sender, SessionEndingCancelEventArgs e)

@@ -842,6 +842,7 @@ namespace harmony
                         }
                         catch
                         {
+                            error = "core.error.read.keyfile";
                             return false;
                         }
                     }

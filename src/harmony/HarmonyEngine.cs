@@ -639,6 +639,7 @@ public class HarmonyEngine
 			} else {
 				PassCode = (uint)Convert.ToInt32(pc);
 			}
+			rk.Close();
 		} catch {}
 		// log
 		LoadLog();
@@ -847,8 +848,8 @@ public class HarmonyEngine
 		lock (harmonyCS) {
 			HarmonyItem bfound = FindHarmonyItem(basename);
 			if (bfound==null)  return;
-			// A rename to an existing name is silently ignored. A failed file move leaves the item
-			// renamed in memory only.
+			// A rename to an existing name is silently ignored. A file that exists and cannot be
+			// moved keeps its name, and so does the item, so no stale file loads beside it.
 			if (FindHarmonyItem(newname)!=null)  return;
 			//
 			bfound.Name = newname;
@@ -860,6 +861,11 @@ public class HarmonyEngine
 				string newpath = Path.Combine(Param.HarmonyFolder, newname)+".harmony";
 				File.Move( oldpath, newpath );
 			} catch {
+				if (File.Exists(Path.Combine(Param.HarmonyFolder, basename)+".harmony")) {
+					bfound.Name = basename;
+					bfound.Data.Name = basename;
+					Log(HarmonyLogType.Error, "core.error.rename.file", basename);
+				}
 			}
 		}
 	}

@@ -51,6 +51,7 @@ namespace harmony
 			catch
 			{
 				he.Log(HarmonyLogType.Error, "watcher.failed");
+				watcher.Dispose();
 				return;
 			}
 
@@ -60,7 +61,9 @@ namespace harmony
 
 			while (gl.Loop && Loop)
 			{
-				if (ReloadFlag)
+				// A reload asked for during a pass that did not start as one stays asked for.
+				bool reload = ReloadFlag;
+				if (reload)
 				{
 					// Clearing the table makes processLoad treat every file as changed.
 					fileCheckTable.Clear();
@@ -73,9 +76,11 @@ namespace harmony
 				if (gl.Loop && Loop)
 				{
 					processLoad();
-					ReloadFlag = false;
+					if (reload)
+						ReloadFlag = false;
 				}
 			}
+			watcher.Dispose();
 		}
 
 		void processLoad()
@@ -152,7 +157,7 @@ namespace harmony
 
 			try
 			{
-				using (FileStream stream = new FileStream(fi.FullName, FileMode.Open))
+				using (FileStream stream = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read))
 				{
 					// An empty file creates a new, blank set with the file's name.
 					if (gl.IsEmptyText(stream))
@@ -173,6 +178,7 @@ namespace harmony
 					}
 					catch
 					{
+						parseError(data, name, null);
 					};
 					data.UpdatedTime = fi.LastWriteTime;
 					data.UpdateFlag = false;

@@ -88,8 +88,10 @@ namespace harmony
 			{
 				doc.Save(filename);
 			}
-			catch
+			catch (Exception e)
 			{
+				he.Log(HarmonyLogType.Error, "core.error.write.file");
+				he.LogRaw(HarmonyLogType.Error, e.Message);
 			}
 		}
 

@@ -50,8 +50,9 @@ namespace harmony
             {
                 string c4name = null;
                 // Wakes every five minutes (300000 ms), or sooner when Stop or ManualUpdate sets
-                // the event.
-                _event.WaitOne(300000);
+                // the event. A Stop whose signal the Reset below cleared does not wait.
+                if (gl.Loop && Loop)
+                    _event.WaitOne(300000);
                 if (gl.Loop == false || Loop == false) {
                     break;
                 }

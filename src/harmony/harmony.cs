@@ -89,6 +89,7 @@ namespace harmony
 				confirmationList.Clear();
 				requestingList.Clear();
 				replyedList.Clear();
+				abortFlag = false;
 			} // lock
 		}
 
@@ -520,8 +521,7 @@ namespace harmony
 			//
 			string loggerName = name + ".harmony";
 			// Each item gets its own logger, file target and rule, keyed by name; Dispose removes
-			// the target by rebuilding the same name, so renaming the item first leaves the target
-			// registered.
+			// and closes the rule's target, whatever the item is named by then.
 			string logTargetName = loggerName + ".log";
 			nlogger = LogManager.GetLogger( loggerName );
 			var fileTarget = new NLog.Targets.FileTarget() {
@@ -585,9 +585,10 @@ namespace harmony
 		}
 		public void Dispose()
 		{
-			string logTargetName = Name + ".harmony.log";
+			var target = nrule.Targets[0];
 			NLog.LogManager.Configuration.LoggingRules.Remove( nrule );
-			NLog.LogManager.Configuration.RemoveTarget( logTargetName );
+			NLog.LogManager.Configuration.RemoveTarget( target.Name );
+			target.Dispose();
 		}
 	}
 

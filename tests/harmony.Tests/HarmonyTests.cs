@@ -197,6 +197,10 @@ namespace harmony.Tests
             ConfirmationListState last;
             Assert.Empty(Replies(list, out last));
             Assert.Equal(ConfirmationListState.Abort, last);
+            // The engine clears and reuses the same list for its next run.
+            list.Clear();
+            Assert.Empty(Replies(list, out last));
+            Assert.Equal(ConfirmationListState.Complete, last);
         }
     }
 }
