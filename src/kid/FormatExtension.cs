@@ -77,7 +77,7 @@ namespace kid {
             public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
                 if (values.Length == 0) { throw new ArgumentException("values must have at least one element", "parameter"); }
 
-                var format = values[0].ToString();
+                var format = values[0]?.ToString() ?? "";
                 try {
                     switch (values.Length) {
                         case 1:

@@ -55,7 +55,8 @@ namespace kid.text {
             sortableList.Sort(comparison);
 
             for (int i = 0; i < sortableList.Count; i++) {
-                collection.Move(collection.IndexOf(sortableList[i]), i);
+                // Items before i are in place; an equal item among them must not be taken.
+                collection.Move(new List<T>(collection).IndexOf(sortableList[i], i), i);
             }
         }
     }

@@ -235,6 +235,37 @@ namespace harmony.Tests
             Assert.False(back.Get(3302581699u, out folders) && folders.Count != 0);
             Assert.True(back.Get("h1", out index) && index == 2);
         }
+
+        [Fact]
+        public void SavingOverLongerDataLeavesNoOldTail()
+        {
+            var longer = new SmallData(256);
+            longer.Set("h1", 1);
+            longer.Set("h2", 2);
+            var shorter = new SmallData(256);
+            shorter.Set("h1", 5);
+            var back = new SmallData(256);
+            using (var ms = new MemoryStream())
+            {
+                longer.Save(ms);
+                shorter.Save(ms);
+                back.Load(ms);
+            }
+            int index;
+            Assert.True(back.Get("h1", out index) && index == 5);
+            Assert.False(back.Get("h2", out index));
+        }
+    }
+
+    public class SortTests
+    {
+        [Fact]
+        public void EqualItemsStaySortedInPlace()
+        {
+            var items = new System.Collections.ObjectModel.ObservableCollection<int> { 3, 1, 2, 1, 3, 2 };
+            tool.Sort(items, (a, b) => a - b);
+            Assert.Equal(new[] { 1, 1, 2, 2, 3, 3 }, items);
+        }
     }
 
     public class TaskCoreTests

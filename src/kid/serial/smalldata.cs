@@ -394,8 +394,7 @@ public class SmallData {
 		SmallDataItem item;
 		if (stream==null) {throw new ArgumentException();}
 		lock (cs) {
-			// Always writes from position 0 and rewinds afterwards. Shorter output does not
-			// truncate older, longer data, and Load would then read that old tail as more entries.
+			// Always writes from position 0, cuts off any older, longer data and rewinds afterwards.
 			stream.Position=0;
 			using (BinaryWriter w=new BinaryWriter(stream,Encoding.Unicode,true)) {
 				w.Write((UInt32)streamId);
@@ -429,6 +428,7 @@ public class SmallData {
 					item=item.link_next;
 				}
 			}
+			stream.SetLength(stream.Position);
 			stream.Position=0;
 		}
 	}
