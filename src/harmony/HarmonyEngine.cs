@@ -856,12 +856,12 @@ public class HarmonyEngine
 			bfound.Data.Name = newname;
 			bfound.Data.UpdateTimeNow();
 			//
+			string oldpath = Path.Combine(Param.HarmonyFolder, basename)+".harmony";
 			try {
-				string oldpath = Path.Combine(Param.HarmonyFolder, basename)+".harmony";
 				string newpath = Path.Combine(Param.HarmonyFolder, newname)+".harmony";
 				File.Move( oldpath, newpath );
 			} catch {
-				if (File.Exists(Path.Combine(Param.HarmonyFolder, basename)+".harmony")) {
+				if (File.Exists(oldpath)) {
 					bfound.Name = basename;
 					bfound.Data.Name = basename;
 					Log(HarmonyLogType.Error, "core.error.rename.file", basename);
