@@ -1,17 +1,3 @@
-namespace kid {
-    /// <summary>
-    /// MessageControllerのenum。
-    /// </summary>
-    internal enum MessageId
-    {
-        Exit,
-        Exit2,
-        SwitchCulture,
-        Information,
-        Settings,
-        Help,
-    }
-}
 namespace kid.wpf {
     /// <summary>
     /// ダイアログ表示時のパラメータ
