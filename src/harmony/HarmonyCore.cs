@@ -117,7 +117,7 @@ namespace harmony
                         pair.Value.Result = result;
                     }
 
-                    if (updateResullt(ref harmony_result, result))
+                    if (updateResult(ref harmony_result, result))
                     {
                         goto Over;
                     }
@@ -144,7 +144,7 @@ namespace harmony
                         p.log(HarmonyLogType.Error, "core.set.notfound", name);
                         result = HarmonyCoreResult.Fatal;
                         p.Report(p.HarmonyName, name, result);
-                        updateResullt(ref harmony_result, result);
+                        updateResult(ref harmony_result, result);
                         goto Over;
                     }
                 }
@@ -176,7 +176,7 @@ namespace harmony
                         }
 
                         // 結果を反映
-                        if (updateResullt(ref harmony_result, result))
+                        if (updateResult(ref harmony_result, result))
                         {
                             goto Over;
                         }
@@ -187,7 +187,7 @@ namespace harmony
             {
                 // 処理対象のセットが未指定かつ自動フラグがonでないときは単純に全体を処理する
                 result = process(p, p.root, null);
-                if (updateResullt(ref harmony_result, result))
+                if (updateResult(ref harmony_result, result))
                 {
                     goto Over;
                 }
@@ -209,7 +209,7 @@ namespace harmony
             {
                 // 第2作業（ファイルコピー・ファイル削除）
                 result = processSet2(p);
-                updateResullt(ref harmony_result, result);
+                updateResult(ref harmony_result, result);
             }
 
         //
@@ -258,7 +258,7 @@ namespace harmony
             return true;
         }
 
-        private bool updateResullt(ref HarmonyCoreResult harmony_result, HarmonyCoreResult result)
+        private bool updateResult(ref HarmonyCoreResult harmony_result, HarmonyCoreResult result)
         {
             // Results are combined by taking the largest enum value, so their numeric order is
             // also their order of severity.
@@ -334,7 +334,7 @@ namespace harmony
             // zeroでないときはセットの追加処理
             if (setItem != null && state.TaskType != HarmonyTaskType.tree)
             {
-                updateResullt(ref result, processSet(p, setItem, state));
+                updateResult(ref result, processSet(p, setItem, state));
             }
             return result;
 
@@ -1033,8 +1033,8 @@ namespace harmony
             // the blob must be 8 + 64 + 32 = 104 bytes long.
             UInt32 length = BitConverter.ToUInt32(privatekey, 4);
             // Any other blob length fails here, before the copies below can read past the array.
-            UInt32 length2 = 8 + (length * 2) + length;
-            if (privatekey.Length != length2)
+            UInt32 blobLength = 8 + (length * 2) + length;
+            if (privatekey.Length != blobLength)
             {
                 error = "core.generatekey.failure";
                 return false;
@@ -1186,7 +1186,7 @@ namespace harmony
             }
 
             // フォルダの作成
-            if (updateResullt(ref harmony_result, processSet2_createfolder(p)))
+            if (updateResult(ref harmony_result, processSet2_createfolder(p)))
             {
                 return harmony_result;
             }
@@ -1199,7 +1199,7 @@ namespace harmony
 
             // ノーマルファイルのコピー・削除を開始する
             // single-thread
-            if (updateResullt(ref harmony_result, processSet2_file(p)))
+            if (updateResult(ref harmony_result, processSet2_file(p)))
             {
                 return harmony_result;
             }
@@ -1211,7 +1211,7 @@ namespace harmony
             }
 
             // 確認の返答が得られたファイルを処理する
-            if (updateResullt(ref harmony_result, processSet2_request(p)))
+            if (updateResult(ref harmony_result, processSet2_request(p)))
             {
                 return harmony_result;
             }
@@ -1223,7 +1223,7 @@ namespace harmony
             }
 
             // 空になったフォルダは削除しておく
-            updateResullt(ref harmony_result, processSet2_deletefolder(p));
+            updateResult(ref harmony_result, processSet2_deletefolder(p));
 
             return harmony_result;
         }
@@ -1270,7 +1270,7 @@ namespace harmony
                             if (item.task == FileListTask.Delete
                                 || item.task == FileListTask.DeleteConfirm)
                             {
-                                if (updateResullt(ref harmony_result, processSet2_file_delete(p, item)))
+                                if (updateResult(ref harmony_result, processSet2_file_delete(p, item)))
                                 {
                                     return harmony_result;
                                 }
@@ -1281,7 +1281,7 @@ namespace harmony
                             if (item.task == FileListTask.Copy
                                 || item.task == FileListTask.CopyConfirm)
                             {
-                                if (updateResullt(ref harmony_result, processSet2_file_copy(p, item)))
+                                if (updateResult(ref harmony_result, processSet2_file_copy(p, item)))
                                 {
                                     return harmony_result;
                                 }
@@ -1333,7 +1333,7 @@ namespace harmony
             {
                 p.logset2(item.set_name, HarmonyCoreResult.Error, "core.error.delete.file", urlFile);
                 // A failed delete counts only as Error, which does not stop the run.
-                updateResullt(ref harmony_result, HarmonyCoreResult.Error);
+                updateResult(ref harmony_result, HarmonyCoreResult.Error);
             }
 
             return harmony_result;
@@ -1368,7 +1368,7 @@ namespace harmony
             catch
             {
                 p.logset2(item.set_name, HarmonyCoreResult.Error, "core.error.copy.file", wk_dest_urlFile);
-                updateResullt(ref harmony_result, HarmonyCoreResult.Error);
+                updateResult(ref harmony_result, HarmonyCoreResult.Error);
             }
 
             return harmony_result;
@@ -1382,7 +1382,7 @@ namespace harmony
             foreach (FileListItem item in p.fileList.scanList
                 .Where(a => a.key.filename != null && a.task == FileListTask.Delete))
             {
-                if (updateResullt(ref harmony_result, processSet2_file_delete(p, item)))
+                if (updateResult(ref harmony_result, processSet2_file_delete(p, item)))
                 {
                     return harmony_result;
                 }
@@ -1392,7 +1392,7 @@ namespace harmony
             foreach (FileListItem item in p.fileList.scanList
                 .Where(a => a.key.filename != null && a.task == FileListTask.Copy))
             {
-                if (updateResullt(ref harmony_result, processSet2_file_copy(p, item)))
+                if (updateResult(ref harmony_result, processSet2_file_copy(p, item)))
                 {
                     return harmony_result;
                 }
@@ -1465,7 +1465,7 @@ namespace harmony
                     catch
                     {
                         p.logset2(item.set_name, HarmonyCoreResult.Error, "core.error.delete.folder", wk_dest_urlFile);
-                        updateResullt(ref harmony_result, HarmonyCoreResult.Error);
+                        updateResult(ref harmony_result, HarmonyCoreResult.Error);
                         // 解決できないときはignore。よそでファイルが作られていたときに失敗する。
                         // エラー表示になる
                     }
@@ -1487,7 +1487,7 @@ namespace harmony
                 return HarmonyCoreResult.Abort;
             }
 
-            if (updateResullt(ref harmony_result, processSet_check(p, setItem, state)))
+            if (updateResult(ref harmony_result, processSet_check(p, setItem, state)))
             {
                 return harmony_result;
             }
@@ -1500,7 +1500,7 @@ namespace harmony
 
             // Scanning only builds the file list. The actual copies and deletes happen later, in
             // processSet2.
-            updateResullt(ref harmony_result, processSet_preprocess(p, setItem, state));
+            updateResult(ref harmony_result, processSet_preprocess(p, setItem, state));
             return harmony_result;
         }
 
@@ -1522,7 +1522,7 @@ namespace harmony
                         return HarmonyCoreResult.Fatal;
                     }
 
-                    updateResullt(ref harmony_result, processSet_preprocess_sourcefolder_invalid(p
+                    updateResult(ref harmony_result, processSet_preprocess_sourcefolder_invalid(p
                         , setItem
                         , state
                         , di_source
@@ -1564,7 +1564,7 @@ namespace harmony
                 {
                     return harmony_result;
                 }
-                updateResullt(ref harmony_result, result);
+                updateResult(ref harmony_result, result);
             }
 
             // Only sync sets scan the destination to find files that are no longer in any source.
@@ -1579,7 +1579,7 @@ namespace harmony
                     return HarmonyCoreResult.Fatal;
                 }
 
-                updateResullt(ref harmony_result, processSet_preprocess_destfolder(p
+                updateResult(ref harmony_result, processSet_preprocess_destfolder(p
                     , setItem
                     , state
                     , directory_dest
@@ -1677,7 +1677,7 @@ namespace harmony
 
                 foreach (DirectoryInfo subfolder in list_subfolder)
                 {
-                    if (updateResullt(ref harmony_result, processSet_preprocess_destfolder(p
+                    if (updateResult(ref harmony_result, processSet_preprocess_destfolder(p
                         , setItem
                         , state
                         , subfolder
@@ -1789,7 +1789,7 @@ namespace harmony
                     }
 
                     p.logset(HarmonyLogType.Error, "core.error.multiple.source", dest_file);
-                    updateResullt(ref harmony_result, HarmonyCoreResult.Warning);
+                    updateResult(ref harmony_result, HarmonyCoreResult.Warning);
                     continue;
                 }
 
@@ -1834,7 +1834,7 @@ namespace harmony
                     return harmony_result;
                 }
 
-                updateResullt(ref harmony_result, result);
+                updateResult(ref harmony_result, result);
             }
 
             return harmony_result;
@@ -1925,7 +1925,7 @@ namespace harmony
 
             foreach (DirectoryInfo subfolder in list_subfolder)
             {
-                if (updateResullt(ref harmony_result, processSet_preprocess_sourcefolder_invalid(p
+                if (updateResult(ref harmony_result, processSet_preprocess_sourcefolder_invalid(p
                     , setItem
                     , state
                     , subfolder

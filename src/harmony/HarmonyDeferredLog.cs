@@ -74,7 +74,7 @@ namespace harmony
 			{
 				lock (logCS)
 				{
-					bool	flag = logItem.Count > 0;
+					bool	dequeued = logItem.Count > 0;
 					while (logItem.Count > 0)
 					{
 						DeferredLogItem	d = logItem.Dequeue();
@@ -96,7 +96,7 @@ namespace harmony
 
 					// The scroll message goes out once per tick, and only when something was
 					// dequeued.
-					if (flag)
+					if (dequeued)
 						Messenger.Default.Send<HarmonyEngineId>(HarmonyEngineId.ScrollTaskLog);
 				}
 			}

@@ -268,14 +268,14 @@ public class HarmonyEngine
 		engineEvent.Set();
 	}
 	//------------------------
-	class HarmonyEngienTemp
+	class HarmonyEngineTemp
 	{
 		public string	name;
 		public string	currentCulture;
 		public List<string> 	destCheckView;
 		public HashSet<string>	destCheckLower;
 		public List<string> 	destCheckNext;
-		public HarmonyEngienTemp()
+		public HarmonyEngineTemp()
 		{
 			currentCulture = null;
 			destCheckView = new List<string>();
@@ -285,7 +285,7 @@ public class HarmonyEngine
 	}
 	void engineProcess()
 	{
-		HarmonyEngienTemp	temp = new HarmonyEngienTemp();
+		HarmonyEngineTemp	temp = new HarmonyEngineTemp();
 		bool	loopFlag;
 		HarmonyCoreProcess p = new HarmonyCoreProcess();
 		p.Core    = engineCore;
@@ -455,20 +455,20 @@ public class HarmonyEngine
 	}
 
 	// # before engine start
-	bool engineProcess_check(HarmonyEngienTemp temp, HarmonyCoreProcess p)
+	bool engineProcess_check(HarmonyEngineTemp temp, HarmonyCoreProcess p)
 	{
 		// ## check for destination folder existance
 		if (temp.destCheckView.Count>0) {
 			// ### confirm dialog
-			StringBuilder v = new StringBuilder();
-			foreach (var vv in temp.destCheckView)
+			StringBuilder message = new StringBuilder();
+			foreach (var folder in temp.destCheckView)
 			{
-				v.Append( vv );
-				v.AppendLine();
+				message.Append( folder );
+				message.AppendLine();
 			}
-			v.Append(  gl.c4["dialog.confirm.new.destfolder"]  );
+			message.Append(  gl.c4["dialog.confirm.new.destfolder"]  );
 			DialogosParam	param = new DialogosParam();
-			param.Message = v.ToString();
+			param.Message = message.ToString();
 			param.Button = MessageBoxButton.OKCancel;
 			param.Image = MessageBoxImage.Exclamation;
 			param.TCS = new TaskCompletionSource<MessageBoxResult>();
@@ -492,7 +492,7 @@ public class HarmonyEngine
 	}
 
 	//
-	void engineProcess_prepare(HarmonyEngienTemp temp, HarmonyCoreProcess p, HarmonyItem item)
+	void engineProcess_prepare(HarmonyEngineTemp temp, HarmonyCoreProcess p, HarmonyItem item)
 	{
 		temp.name = item.Name;
 		{

@@ -220,17 +220,17 @@ namespace harmony
 			}
 			
 			// auto
-			bool	flag = false;
+			bool	auto = false;
 			try
 			{
 				// A missing attribute gives null, and a value that will not convert counts as
 				// false.
-				flag = (root.Attribute("auto")?.Value).ToBoolean();
+				auto = (root.Attribute("auto")?.Value).ToBoolean();
 			}
 			catch
 			{}
 
-			if (flag == false)
+			if (auto == false)
 			{
 				error = "parser.error.harmonyauto";
 				parseError(data, name, error);
@@ -282,14 +282,14 @@ namespace harmony
 					return;
 				}
 
-				HarmonyState	harmony = new HarmonyState();
+				HarmonyState	state = new HarmonyState();
 
 				// settask
-				Enum.TryParse(elem.Attribute("settask")?.Value, out harmony.TaskType);
+				Enum.TryParse(elem.Attribute("settask")?.Value, out state.TaskType);
 
 				foreach (XElement taskElem in elem.Elements())
 				{
-					gl.he.Core.ParseStateNode(null, taskElem, harmony, out error);
+					gl.he.Core.ParseStateNode(null, taskElem, state, out error);
 					if (error != null)
 					{
 						// parser error
@@ -298,7 +298,7 @@ namespace harmony
 					}
 				}
 
-				var		task = new TaskData(harmony);
+				var		task = new TaskData(state);
 				task.Name = taskName;
 				task.UpdateFlag = false;
 

@@ -127,11 +127,11 @@ namespace harmony
         /// </summary>
         private UpdateStep runUpdate(WebClient webClient, ref string c4name)
         {
-            Task<string> dataTask1 = webClient.DownloadStringTaskAsync("https://oblera.example/data/harmony.latest.xml");
+            Task<string> xmlTask = webClient.DownloadStringTaskAsync("https://oblera.example/data/harmony.latest.xml");
             try
             {
                 // 終了可能なように時間指定つき
-                while (!dataTask1.Wait(_waitInterval))
+                while (!xmlTask.Wait(_waitInterval))
                 {
                     if (gl.Loop == false || Loop == false)
                     {
@@ -143,14 +143,14 @@ namespace harmony
             {
                 return UpdateStep.Failed;
             }
-            if (dataTask1.Result == null)
+            if (xmlTask.Result == null)
             {
                 return UpdateStep.Failed;
             }
 
             int major, minor;
             byte[] sign;
-            if (parseXML(dataTask1.Result, out major, out minor, out sign) == false)
+            if (parseXML(xmlTask.Result, out major, out minor, out sign) == false)
             {
                 return UpdateStep.Failed;
             }
@@ -177,11 +177,11 @@ namespace harmony
             }
 
             string msisource = getMsiName(false, major, minor);
-            Task<byte[]> dataTask2 = webClient.DownloadDataTaskAsync(msisource);
+            Task<byte[]> msiTask = webClient.DownloadDataTaskAsync(msisource);
             try
             {
                 // 終了可能なように時間指定つき
-                while (!dataTask2.Wait(_waitInterval))
+                while (!msiTask.Wait(_waitInterval))
                 {
                     if (gl.Loop == false || Loop == false)
                     {
@@ -193,13 +193,13 @@ namespace harmony
             {
                 return UpdateStep.Failed;
             }
-            if (dataTask2.Result == null)
+            if (msiTask.Result == null)
             {
                 return UpdateStep.Failed;
             }
 
             // The signature is checked in memory, before anything is written to disk.
-            if (verifyData(dataTask2.Result, major, minor, sign) == false)
+            if (verifyData(msiTask.Result, major, minor, sign) == false)
             {
                 return UpdateStep.Rejected;
             }
@@ -210,7 +210,7 @@ namespace harmony
                 gl.ResolveFile(msifile);
                 using (var fs = new System.IO.FileStream(msifile, System.IO.FileMode.Create))
                 {
-                    fs.Write(dataTask2.Result, 0, dataTask2.Result.Length);
+                    fs.Write(msiTask.Result, 0, msiTask.Result.Length);
                     fs.Flush();
                 }
             }
@@ -241,10 +241,10 @@ namespace harmony
             return UpdateStep.Started;
         }
 
-        private string getMsiName(bool flag, int major, int minor)
+        private string getMsiName(bool local, int major, int minor)
         {
             string msifile = "harmony." + major.ToString() + "." +  minor.ToString() + ".msi";
-            if (flag)
+            if (local)
             {
                 return System.IO.Path.Combine(he.Param.BaseFolder, "update", msifile);
             }

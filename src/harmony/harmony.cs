@@ -120,7 +120,7 @@ namespace harmony
 		/// </summary>
 		public bool Request( FolderList folderList, FileList fileList )
 		{
-			bool flag = false;
+			bool added = false;
 			lock ( cs ) {
 				foreach ( var item in fileList.scanList.Where( a => a.task == FileListTask.CopyConfirm || a.task == FileListTask.DeleteConfirm ) ) {
 					ConfirmationListItem newItem = null;
@@ -136,11 +136,11 @@ namespace harmony
 						confirmationList.Add( item.key, newItem );
 
 						newItem.requestingListNode = requestingList.AddLast( newItem );
-						flag = true;
+						added = true;
 					}
 				}
 			} // lock
-			return flag;
+			return added;
 		}
 
 		public void Reply( FileListKey key, ConfirmationListReply reply )

@@ -13,10 +13,10 @@ namespace kid {
     /// </summary>
     public class ListViewItemDD : ListViewItem {
         protected override void OnMouseEnter(MouseEventArgs e) {
-            var itemsresenter = ItemsControl.ItemsControlFromItemContainer(this);
+            var itemsControl = ItemsControl.ItemsControlFromItemContainer(this);
 
-            if (itemsresenter.IsMouseCaptured)
-                itemsresenter.ReleaseMouseCapture();
+            if (itemsControl.IsMouseCaptured)
+                itemsControl.ReleaseMouseCapture();
 
             base.OnMouseEnter(e);
         }

@@ -172,16 +172,16 @@ public partial class Dialogos:Window {
 	/// because the BitmapSource does not own it.
 	/// </summary>
 	BitmapSource GetStockIconById(StockIconId id, StockIconFlags flag) {
-		BitmapSource handle = null;
+		BitmapSource bitmap = null;
 		StockIconFlags flags = StockIconFlags.Handle | flag;
 		// cbSize must hold the marshalled struct size or the shell call fails.
 		var s = new StockIconInfo {cbSize = (UInt32) Marshal.SizeOf(typeof(StockIconInfo))};
 		SHGetStockIconInfo(id, flags, ref s);
 		if (s.hIcon != IntPtr.Zero) {
-			handle = Imaging.CreateBitmapSourceFromHIcon(s.hIcon, Int32Rect.Empty, null);
+			bitmap = Imaging.CreateBitmapSourceFromHIcon(s.hIcon, Int32Rect.Empty, null);
 			DestroyIcon(s.hIcon);
 		}
-		return handle;
+		return bitmap;
 	}
 
 	#region Native methods and structs
