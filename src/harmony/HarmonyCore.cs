@@ -466,7 +466,7 @@ namespace harmony
                 // whole job is rejected.
                 foreach (XElement s in p.root.Descendants("set"))
                 {
-                    string wk_name = (string)(s.Attribute("name")?.Value);
+                    string wk_name = s.Attribute("name")?.Value;
                     if (wk_name == null)
                     {
                         error = "parser.error.noname";
@@ -557,8 +557,7 @@ namespace harmony
         {
             error = null;
 
-            string wk = element.Name.LocalName;
-            switch (wk)
+            switch (element.Name.LocalName)
             {
                 case "task":
                     if (element.Attribute("option") != null)
@@ -576,16 +575,7 @@ namespace harmony
 
                 case "option":
 
-                    XAttribute temp = element.Attribute("name");
-                    string ss_setting_name;
-                    if (temp != null)
-                    {
-                        ss_setting_name = temp.Value;
-                    }
-                    else
-                    {
-                        ss_setting_name = null;
-                    }
+                    string ss_setting_name = element.Attribute("name")?.Value;
 
                     switch (ss_setting_name)
                     {
@@ -1110,8 +1100,7 @@ namespace harmony
         {
             error = null;
 
-            string wk = element.Name.LocalName;
-            if (wk == "file")
+            if (element.Name.LocalName == "file")
             {
                 if (!processFile(p, element, state, ref error))
                 {

@@ -544,7 +544,7 @@ namespace harmony
 			//
 			taskLog = new ObservableCollection<HarmonyEngineLog>();
 			// Lets the log collection be changed from worker threads while bound to the view.
-			BindingOperations.EnableCollectionSynchronization( (System.Collections.IEnumerable)taskLog, new object() );
+			BindingOperations.EnableCollectionSynchronization( taskLog, new object() );
 
 			//
 			// SmallData
@@ -741,8 +741,7 @@ namespace harmony
 		}
 		public TaskData Clone()
 		{
-			var clone = (TaskData)this.MemberwiseClone();
-			return clone;
+			return (TaskData)this.MemberwiseClone();
 		}
 		/// <summary>
 		/// Setting through the properties also raises UpdateFlag for every value that differs from

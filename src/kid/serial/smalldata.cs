@@ -347,12 +347,12 @@ public class SmallData {
 				// The loop runs until the stream ends, so the stream must support Length and
 				// Position.
 				while (stream.Position!=stream.Length) {
-					var item=(SmallDataItem)null;
+					SmallDataItem item=null;
 					UInt32 type=r.ReadUInt32();
-					if (type==(UInt32)0) {
+					if (type==0) {
 						var a=r.ReadUInt32();
 						item=getItem(a);
-					} else if (type==(UInt32)1) {
+					} else if (type==1) {
 						var a=r.ReadString();
 						if (a.Length>MaxString) { throw new InvalidDataException(); }
 						item=getItem(a);
@@ -364,10 +364,10 @@ public class SmallData {
 					item.priority=r.ReadInt32();
 					item.longData=r.ReadInt64();
 					var f=r.ReadUInt32();
-					if (f==(UInt32)0) {
+					if (f==0) {
 						item.stringData=null;
 						item.stringList=null;
-					} else if (f==(UInt32)1) {
+					} else if (f==1) {
 						item.stringData=r.ReadString();
 						if (item.stringData.Length>MaxString) { throw new InvalidDataException(); }
 						item.stringList=null;
@@ -397,7 +397,7 @@ public class SmallData {
 			// Always writes from position 0, cuts off any older, longer data and rewinds afterwards.
 			stream.Position=0;
 			using (BinaryWriter w=new BinaryWriter(stream,Encoding.Unicode,true)) {
-				w.Write((UInt32)streamId);
+				w.Write(streamId);
 				item=link_first;
 				// Entries are written oldest first, so loading them in order with getItem restores
 				// the same recency order.
@@ -413,16 +413,16 @@ public class SmallData {
 					w.Write(item.longData);
 					// An empty list is written as no data (0), since a count of 1 marks a plain string.
 					if (item.stringList!=null && item.stringList.Count!=0) {
-						w.Write((Int32)(item.stringList.Count+1));
+						w.Write(item.stringList.Count+1);
 						foreach (var s in item.stringList) {
 							w.Write(s);
 						}
 					} else {
 						if (item.stringData!=null) {
-							w.Write((Int32)1);
+							w.Write(1);
 							w.Write(item.stringData);
 						} else {
-							w.Write((Int32)0);
+							w.Write(0);
 						}
 					}
 					item=item.link_next;
