@@ -545,7 +545,7 @@ namespace harmony
             }
 
             // XML larger than 1,048,576 characters is refused before it is parsed.
-            if (p.Xml.Length > 1048576)
+            if (p.Xml.Length > HarmonyConst.MaxHarmonySize)
             {
                 throw new InvalidDataException();
             }

@@ -958,7 +958,7 @@ public class HarmonyEngine
 		if (basename==null) {
 			// Tries "Task 1" to "Task 100". If all are taken, the last name tried is returned even
 			// though it is in use, so callers must check it again.
-			for (int a = 1; a <= 100; a++)
+			for (int a = 1; a <= HarmonyConst.MaxTask; a++)
 			{
 				name = "Task " + a.ToString();
 				if (cs_CheckTaskName(data, name))  return name;
@@ -970,7 +970,7 @@ public class HarmonyEngine
 			string	basename_copy = basename+" copy";
 			if (cs_CheckTaskName(data, basename_copy))  return basename_copy;
 			basename_copy += " ";
-			for (int a = 2; a <= 100; a++)
+			for (int a = 2; a <= HarmonyConst.MaxTask; a++)
 			{
 				name = basename_copy + a.ToString();
 				if (cs_CheckTaskName(data, name))  return name;
@@ -1047,7 +1047,7 @@ public class HarmonyEngine
 		if (basename==null) {
 			// Same rule as task names, but a name also counts as taken when its .harmony file
 			// exists on disk.
-			for (int a = 1; a <= 100; a++)
+			for (int a = 1; a <= HarmonyConst.MaxHarmony; a++)
 			{
 				name = "New Harmony " + a.ToString();
 				if (CheckHarmonyName(name))  return name;
@@ -1058,7 +1058,7 @@ public class HarmonyEngine
 			string		basename_copy = basename+" copy";
 			if (CheckHarmonyName(basename_copy))  return basename_copy;
 			basename_copy += " ";
-			for (int a = 2; a <= 100; a++)
+			for (int a = 2; a <= HarmonyConst.MaxHarmony; a++)
 			{
 				name = basename_copy + a.ToString();
 				if (CheckHarmonyName(name))  return name;

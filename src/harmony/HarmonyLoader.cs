@@ -149,7 +149,7 @@ namespace harmony
 			he.LogDebug("loadFile: " + name);
 
 			// Files over 1 MiB are refused.
-			if (fi.Length > 1048576)
+			if (fi.Length > HarmonyConst.MaxHarmonySize)
 			{
 				he.Log(HarmonyLogType.Error, "core.file.error.size", name);
 				return;

@@ -62,7 +62,7 @@ namespace harmony
             }
 
             // Harmony descriptions are capped at 128 characters.
-            tab_harmony_description.MaxLength = 128;
+            tab_harmony_description.MaxLength = HarmonyConst.MaxText;
             // The version is kept for the title built on LicenseUpdated.
             gl.version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             this.Title = gl.c4["app.name"];

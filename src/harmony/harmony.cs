@@ -490,13 +490,13 @@ namespace harmony
 		private string name;
 		public string Name {
 			get { return name; }
-			set { Set( ref name, kid.Extensions.Limit( value, 128 ) ); }
+			set { Set( ref name, kid.Extensions.Limit( value, HarmonyConst.MaxText ) ); }
 		}
 
 		private string description;
 		public string Description {
 			get { return description; }
-			set { Set( ref description, kid.Extensions.Limit( value, 128 ) ); }
+			set { Set( ref description, kid.Extensions.Limit( value, HarmonyConst.MaxText ) ); }
 		}
 
 		public DateTime completeDate;
@@ -549,7 +549,7 @@ namespace harmony
 			//
 			// SmallData
 			//
-			SmallData = new SmallData( 256 );
+			SmallData = new SmallData( HarmonyConst.MaxSmallData );
 			var stream = gl.stream.Get( name );
 			if ( stream != null ) {
 				// A stored state that fails to load is logged and skipped, leaving SmallData empty
